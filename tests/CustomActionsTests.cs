@@ -1,0 +1,229 @@
+namespace Box.JalvoRa.Installer.CustomActions.Tests
+{
+    using Box.JalvoRa.Installer.CustomActions.Interfaces;
+    using Microsoft.Deployment.WindowsInstaller;
+    using Microsoft.Win32;
+    using System;
+    using System.Collections.Generic;
+    using System.Diagnostics;
+    using System.IO;
+    using System.Linq;
+    using Xunit;
+
+    /// <summary>
+    /// Runs the actions through the real DTF Session on the engine stand-in (libmsi.so), against
+    /// Mono's HKLM and the user's LocalApplicationData. One class, so the tests never run in
+    /// parallel; each removes the keys, values and folders it made.
+    /// </summary>
+    public class CustomActionsTests : IDisposable
+    {
+        private const string applicationPath = @"Software\Box\JalvoRa";
+        private const string uninstallPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
+        private const string bundleUpgradeCode = "{DBA3D82B-2DB4-4C07-AFC2-85FA3E5B0FDA}";
+
+        /// <summary>
+        /// The topmost key missing before the test ran on each path it writes; Dispose deletes
+        /// these with all below them. HKLM\Software itself is left, as Windows always has it (and
+        /// Mono can't delete a key right under a hive).
+        /// </summary>
+        private readonly string[] createdKeys = new[] { applicationPath, uninstallPath + "JalvoRaTest0", uninstallPath + "JalvoRaTest1" }
+            .Select(FirstMissingKey).Where(key => key != null).ToArray();
+
+        private readonly string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        private readonly string temp = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        private readonly List<string> uninstallEntries = new List<string>();
+        private readonly Session session = Session.FromHandle((IntPtr)1, false);
+
+        public CustomActionsTests()
+        {
+            Directory.CreateDirectory(temp);
+            Registry.LocalMachine.CreateSubKey(applicationPath).Dispose();
+            session["UPGRADINGPRODUCTCODE"] = "";
+        }
+
+        public void Dispose()
+        {
+            CustomActions.RegistryKeyInstance = null;
+            foreach (string key in createdKeys)
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(key, false);
+            }
+            Directory.Delete(temp, true);
+            if (Directory.Exists(Path.Combine(localAppData, "Box")))
+            {
+                Directory.Delete(Path.Combine(localAppData, "Box"), true);
+            }
+            session.Dispose();
+        }
+
+        [Fact]
+        public void AddInstallationIdWritesAGuidOnceAndKeepsIt()
+        {
+            Assert.Equal(ActionResult.Success, CustomActions.AddInstallationId(session));
+            string installationId = ReadValue("InstallationId") as string;
+            Assert.True(Guid.TryParse(installationId, out _));
+            Assert.False(CustomActions.ExecutionThrowedException);
+
+            CustomActions.AddInstallationId(session);
+            Assert.Equal(installationId, ReadValue("InstallationId"));
+        }
+
+        [Fact]
+        public void AddInstallationIdSetsTheFlagWhenTheApplicationKeyIsMissing()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(applicationPath);
+
+            Assert.Equal(ActionResult.Success, CustomActions.AddInstallationId(session));
+            Assert.True(CustomActions.ExecutionThrowedException);
+        }
+
+        [Fact]
+        public void AddRolloutIdWritesADwordGroupFrom1To100()
+        {
+            CustomActions.AddRolloutId(session);
+
+            int rolloutId = Assert.IsType<int>(ReadValue("RolloutID"));
+            Assert.InRange(rolloutId, 1, 100);
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(applicationPath))
+            {
+                Assert.Equal(RegistryValueKind.DWord, key.GetValueKind("RolloutID"));
+            }
+            Assert.False(CustomActions.ExecutionThrowedException);
+        }
+
+        [Fact]
+        public void RemoveRolloutIdDeletesTheValueAndSetsTheFlagWhenItIsAbsent()
+        {
+            WriteValue("RolloutID", 42);
+
+            CustomActions.RemoveRolloutId(session);
+            Assert.Null(ReadValue("RolloutID"));
+            Assert.False(CustomActions.ExecutionThrowedException);
+
+            Assert.Equal(ActionResult.Success, CustomActions.RemoveRolloutId(session));
+            Assert.True(CustomActions.ExecutionThrowedException);
+        }
+
+        [Fact]
+        public void RemoveLogsUninstallDeletesBothLogFoldersOnlyOnAPlainUninstall()
+        {
+            string logs = Path.Combine(localAppData, "Box", "JalvoRaLogs");
+            string autoupdaterLogs = Path.Combine(temp, "Logs");
+            CreateFile(Path.Combine(logs, "nested", "app.log"));
+            CreateFile(Path.Combine(autoupdaterLogs, "update.log"));
+            WriteValue("Path", temp);
+
+            session["UPGRADINGPRODUCTCODE"] = "{11111111-2222-3333-4444-555555555555}";
+            CustomActions.RemoveLogsUninstall(session);
+            Assert.True(Directory.Exists(logs));
+            Assert.True(Directory.Exists(autoupdaterLogs));
+
+            session["UPGRADINGPRODUCTCODE"] = "";
+            Assert.Equal(ActionResult.Success, CustomActions.RemoveLogsUninstall(session));
+            Assert.False(Directory.Exists(logs));
+            Assert.False(Directory.Exists(autoupdaterLogs));
+        }
+
+        [Fact]
+        public void UninstallWiXProductRunsOnlyTheEntryWithTheBundleUpgradeCode()
+        {
+            AddUninstallEntry("{00000000-0000-0000-0000-000000000000}", $"\"{WriteUninstaller("other", 0)}\" /uninstall");
+            AddUninstallEntry(bundleUpgradeCode, $"\"{WriteUninstaller("bundle", 0)}\" /uninstall /quiet");
+
+            Assert.Equal(ActionResult.Success, CustomActions.UninstallWiXProduct(session));
+            Assert.Equal("/uninstall /quiet", File.ReadAllText(Path.Combine(temp, "bundle.args")).Trim());
+            Assert.False(File.Exists(Path.Combine(temp, "other.args")));
+        }
+
+        [Fact]
+        public void AssignedRegistryKeyInstanceReplacesHklm()
+        {
+            var substitute = new SubstituteKey();
+            CustomActions.RegistryKeyInstance = substitute;
+
+            CustomActions.AddRolloutId(session);
+
+            Assert.InRange((int)substitute.Values["RolloutID"], 1, 100);
+            Assert.Null(ReadValue("RolloutID"));
+        }
+
+        private static string FirstMissingKey(string path)
+        {
+            string[] names = path.TrimEnd('\\').Split('\\');
+            for (int count = 2; count <= names.Length; count++)
+            {
+                string key = string.Join("\\", names, 0, count);
+                if (Registry.LocalMachine.OpenSubKey(key) == null)
+                {
+                    return key;
+                }
+            }
+            return null;
+        }
+
+        private static object ReadValue(string name)
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(applicationPath))
+            {
+                return key.GetValue(name);
+            }
+        }
+
+        private static void WriteValue(string name, object value)
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(applicationPath, true))
+            {
+                key.SetValue(name, value);
+            }
+        }
+
+        private static void CreateFile(string path)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, "test");
+        }
+
+        private void AddUninstallEntry(string code, string quietUninstallString)
+        {
+            string name = "JalvoRaTest" + uninstallEntries.Count;
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(uninstallPath + name))
+            {
+                key.SetValue("BundleUpgradeCode", new[] { code }, RegistryValueKind.MultiString);
+                key.SetValue("QuietUninstallString", quietUninstallString);
+            }
+            uninstallEntries.Add(name);
+        }
+
+        /// <summary>
+        /// A script that records its arguments in NAME.args beside it and exits with the given code.
+        /// </summary>
+        private string WriteUninstaller(string name, int exitCode)
+        {
+            string script = Path.Combine(temp, name + ".sh");
+            File.WriteAllText(script, $"#!/bin/sh\necho \"$@\" > \"{Path.Combine(temp, name + ".args")}\"\nexit {exitCode}\n");
+            Process.Start("chmod", $"+x \"{script}\"").WaitForExit();
+            return script;
+        }
+
+        private sealed class SubstituteKey : IRegistryKey
+        {
+            public readonly Dictionary<string, object> Values = new Dictionary<string, object>();
+
+            public IRegistryKey OpenBaseKey(RegistryHive hKey, RegistryView view) => this;
+
+            public IRegistryKey OpenSubKey(string name, bool writable) => this;
+
+            public void SetValue(string name, object value, RegistryValueKind valueKind) => Values[name] = value;
+
+            public void DeleteValue(string name) => Values.Remove(name);
+
+            public void Flush() { }
+
+            public string[] GetSubKeyNames() => new string[0];
+
+            public object GetValue(string name) => Values.TryGetValue(name, out object value) ? value : null;
+
+            public void Dispose() { }
+        }
+    }
+}
