@@ -202,7 +202,7 @@ namespace Box.JalvoRa.Installer.CustomActions
 
                     if (System.IO.Directory.Exists(appDataDirectory))
                     {
-                        System.IO.Directory.Delete(appDataDirectory);
+                        System.IO.Directory.Delete(appDataDirectory, true);
                         WriteLog($"BFO Cache Folder {appDataDirectory} deleted", session);
                     }
                 }

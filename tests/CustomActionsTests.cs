@@ -105,6 +105,23 @@ namespace Box.JalvoRa.Installer.CustomActions.Tests
         }
 
         [Fact]
+        public void RemoveCacheFolderUninstallDeletesTheCacheWithItsFilesOnlyOnAPlainUninstall()
+        {
+            string cache = Path.Combine(localAppData, "Box", "JalvoRa");
+            CreateFile(Path.Combine(cache, "nested", "cache.bin"));
+            CustomActions.ExecutionThrowedException = false;
+
+            session["UPGRADINGPRODUCTCODE"] = "{11111111-2222-3333-4444-555555555555}";
+            CustomActions.RemoveCacheFolderUninstall(session);
+            Assert.True(Directory.Exists(cache));
+
+            session["UPGRADINGPRODUCTCODE"] = "";
+            Assert.Equal(ActionResult.Success, CustomActions.RemoveCacheFolderUninstall(session));
+            Assert.False(Directory.Exists(cache));
+            Assert.False(CustomActions.ExecutionThrowedException);
+        }
+
+        [Fact]
         public void RemoveLogsUninstallDeletesBothLogFoldersOnlyOnAPlainUninstall()
         {
             string logs = Path.Combine(localAppData, "Box", "JalvoRaLogs");
