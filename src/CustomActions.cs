@@ -478,7 +478,7 @@ namespace Box.JalvoRa.Installer.CustomActions
         /// </summary>
         private static void SendMetric(string eventType, string details, Session session)
         {
-            string metricsEndpoint = "https://client-log.example/index.php?rm=gen204_json_record";
+            string metricsEndpoint = Environment.GetEnvironmentVariable("JALVORA_METRICS_ENDPOINT") ?? "https://client-log.example/index.php?rm=gen204_json_record";
 
             if (!setTLS)
             {

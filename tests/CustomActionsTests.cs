@@ -3,11 +3,15 @@ namespace Box.JalvoRa.Installer.CustomActions.Tests
     using Box.JalvoRa.Installer.CustomActions.Interfaces;
     using Microsoft.Deployment.WindowsInstaller;
     using Microsoft.Win32;
+    using Newtonsoft.Json.Linq;
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.IO;
     using System.Linq;
+    using System.Net;
+    using System.Net.Sockets;
+    using System.Threading.Tasks;
     using Xunit;
 
     /// <summary>
@@ -44,6 +48,7 @@ namespace Box.JalvoRa.Installer.CustomActions.Tests
         public void Dispose()
         {
             CustomActions.RegistryKeyInstance = null;
+            Environment.SetEnvironmentVariable("JALVORA_METRICS_ENDPOINT", null);
             foreach (string key in createdKeys)
             {
                 Registry.LocalMachine.DeleteSubKeyTree(key, false);
@@ -153,6 +158,56 @@ namespace Box.JalvoRa.Installer.CustomActions.Tests
         }
 
         [Fact]
+        public void UninstallWiXProductReportsAnUnquotedCommandAndAFailedUninstall()
+        {
+            using (var collector = new Collector())
+            {
+                string uninstaller = WriteUninstaller("failing", 3);
+                AddUninstallEntry(bundleUpgradeCode, uninstaller + " /uninstall");
+
+                CustomActions.UninstallWiXProduct(session);
+                Assert.StartsWith("Invalid uninstall str", (string)Assert.Single(collector.Events)["subject"]);
+                Assert.False(File.Exists(Path.Combine(temp, "failing.args")));
+
+                collector.Events.Clear();
+                AddUninstallEntry(bundleUpgradeCode, $"\"{uninstaller}\" /uninstall");
+                Registry.LocalMachine.DeleteSubKeyTree(uninstallPath + uninstallEntries[0]);
+
+                CustomActions.UninstallWiXProduct(session);
+                JObject failure = Assert.Single(collector.Events);
+                Assert.Equal("WixUninstallFailed", (string)failure["file"]);
+                Assert.Equal("Exit code 3", (string)failure["subject"]);
+            }
+        }
+
+        [Fact]
+        public void InstallationMetricsPostTheEventWithCustomActionDataAndInstallationId()
+        {
+            string installationId = Guid.NewGuid().ToString();
+            WriteValue("InstallationId", installationId);
+            session["CustomActionData"] = "Version=1.2.3";
+
+            using (var collector = new Collector())
+            {
+                Assert.Equal(ActionResult.Success, CustomActions.SendInstallationStartedMetric(session));
+                Assert.Equal(ActionResult.Success, CustomActions.SendInstallationFinishedMetric(session));
+
+                Assert.Equal(new[] { "InstallationStarted", "InstallationFinished" }, collector.Events.Select(e => (string)e["file"]));
+                Assert.All(collector.Events, e => Assert.Equal("Version=1.2.3", (string)e["subject"]));
+                Assert.All(collector.Events, e => Assert.Equal(installationId, (string)e["installation_id"]));
+            }
+        }
+
+        [Fact]
+        public void MetricActionSucceedsWithNoCollectorListening()
+        {
+            Environment.SetEnvironmentVariable("JALVORA_METRICS_ENDPOINT", $"http://127.0.0.1:{FreePort()}/");
+            session["CustomActionData"] = "Version=1.2.3";
+
+            Assert.Equal(ActionResult.Success, CustomActions.SendInstallationStartedMetric(session));
+        }
+
+        [Fact]
         public void AssignedRegistryKeyInstanceReplacesHklm()
         {
             var substitute = new SubstituteKey();
@@ -176,6 +231,15 @@ namespace Box.JalvoRa.Installer.CustomActions.Tests
                 }
             }
             return null;
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         private static object ReadValue(string name)
@@ -220,6 +284,45 @@ namespace Box.JalvoRa.Installer.CustomActions.Tests
             File.WriteAllText(script, $"#!/bin/sh\necho \"$@\" > \"{Path.Combine(temp, name + ".args")}\"\nexit {exitCode}\n");
             Process.Start("chmod", $"+x \"{script}\"").WaitForExit();
             return script;
+        }
+
+        /// <summary>
+        /// The test's own receiving end for metrics: an HttpListener on 127.0.0.1 that
+        /// JALVORA_METRICS_ENDPOINT points at. It keeps each posted event and answers 204.
+        /// </summary>
+        private sealed class Collector : IDisposable
+        {
+            public readonly List<JObject> Events = new List<JObject>();
+
+            private readonly HttpListener listener = new HttpListener();
+
+            public Collector()
+            {
+                string endpoint = $"http://127.0.0.1:{FreePort()}/";
+                listener.Prefixes.Add(endpoint);
+                listener.Start();
+                Environment.SetEnvironmentVariable("JALVORA_METRICS_ENDPOINT", endpoint);
+                Task.Run(Receive);
+            }
+
+            private async Task Receive()
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context = await listener.GetContextAsync();
+                    using (var reader = new StreamReader(context.Request.InputStream))
+                    {
+                        Events.Add((JObject)JArray.Parse(reader.ReadToEnd()).Single());
+                    }
+                    context.Response.StatusCode = 204;
+                    context.Response.Close();
+                }
+            }
+
+            public void Dispose()
+            {
+                listener.Close();
+            }
         }
 
         private sealed class SubstituteKey : IRegistryKey
