@@ -25,11 +25,6 @@ namespace Box.JalvoRa.Installer.Example
                 for (int i = 1; i < args.Length; i++)
                 {
                     int equals = args[i].IndexOf('=');
-                    if (equals < 1)
-                    {
-                        Console.Error.WriteLine($"'{args[i]}' is not NAME=value. Usage: Example.exe ACTION [NAME=value ...]");
-                        return 1;
-                    }
                     session[args[i].Substring(0, equals)] = args[i].Substring(equals + 1);
                 }
 
