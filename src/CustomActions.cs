@@ -496,30 +496,30 @@ namespace Box.JalvoRa.Installer.CustomActions
                     using (var request = new HttpRequestMessage(HttpMethod.Post, metricsEndpoint))
                     {
                         // The reported version is the file version of this custom action assembly.
-                        string FileVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
+                        string fileVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
                         // Each event gets its own uid.
-                        Guid g = Guid.NewGuid();
+                        Guid uid = Guid.NewGuid();
                         string platform = Environment.OSVersion.Version.ToString();
                         // Whole seconds since the Unix epoch, truncated to int and sent in the
                         // duration field.
                         int epoch = (int)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
 
                         // The payload is a JSON array containing a single event object.
-                        var jsonString = new[] {
+                        var payload = new[] {
                             new
                             {
                                 team = "bfo_metrics_autoupgrade",
                                 file = eventType,
-                                version = FileVersion,
+                                version = fileVersion,
                                 platform = platform,
-                                uid = g.ToString(),
+                                uid = uid.ToString(),
                                 duration = epoch,
                                 subject = details,
                                 installation_id = GetInstallationId(session)
                             }
                          };
 
-                        var json = JsonConvert.SerializeObject(jsonString);
+                        var json = JsonConvert.SerializeObject(payload);
 
                         var content = new StringContent(json, Encoding.UTF8, "application/json");
 
