@@ -163,13 +163,13 @@ namespace Box.JalvoRa.Installer.CustomActions
                 using (IRegistryKey hklm = RegistryKeyInstance.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
                 {
 
-                    using (IRegistryKey rolloutIDKey = hklm.OpenSubKey(applicationPath, true))
+                    using (IRegistryKey applicationKey = hklm.OpenSubKey(applicationPath, true))
                     {
-                        if (rolloutIDKey != null)
+                        if (applicationKey != null)
                         {
                             // RegistryKey.DeleteValue(string) throws when the value is absent.
                             // That case lands in the catch below and sets the failure flag.
-                            rolloutIDKey.DeleteValue(rolloutIdkeyName);
+                            applicationKey.DeleteValue(rolloutIdkeyName);
                         }
                     }
                 }
